@@ -32,7 +32,7 @@ internal static class Program
     }
 
     // 运行包里自带的微软官方 WebView2 Evergreen 安装器（离线也能装，失败再联网）
-    private static string FindBootstrap()
+    internal static string FindBootstrap()
     {
         try
         {
@@ -48,7 +48,7 @@ internal static class Program
         return null;
     }
 
-    private static string DownloadBootstrap()
+    internal static string DownloadBootstrap()
     {
         try
         {
@@ -64,7 +64,7 @@ internal static class Program
         catch { return null; }
     }
 
-    private static bool RunWebView2Bootstrap(string path)
+    internal static bool RunWebView2Bootstrap(string path)
     {
         try
         {
@@ -242,11 +242,11 @@ internal class RuntimeInstallForm : Form
     {
         try
         {
-            bootstrap = ProgramFindBootstrap();
+            bootstrap = Program.FindBootstrap();
             if (bootstrap == null)
             {
                 SetText("没有找到自带的 WebView2 安装器，正在从微软官网下载…", "下载完成后会自动安装，不需要你操作。");
-                bootstrap = ProgramDownloadBootstrap();
+                bootstrap = Program.DownloadBootstrap();
             }
             if (bootstrap == null)
             {
@@ -256,7 +256,7 @@ internal class RuntimeInstallForm : Form
             }
 
             SetText("正在安装 Microsoft Edge WebView2 运行时…", "安装过程可能需要一点时间，窗口不会关。");
-            bool ok = ProgramRunBootstrap(bootstrap);
+            bool ok = Program.RunWebView2Bootstrap(bootstrap);
             try
             {
                 this.BeginInvoke((Action)delegate
@@ -392,6 +392,8 @@ internal class SplashForm : Form
         catch { }
 
         this.Click += delegate { CloseSplash(); };
+        // 图片框铺满整个窗口，点击落在它上面
+        pb.Click += delegate { CloseSplash(); };
         this.KeyDown += (object s, KeyEventArgs e) => { if (e.KeyCode == Keys.Escape || e.KeyCode == Keys.Return || e.KeyCode == Keys.Space) CloseSplash(); };
 
         try
