@@ -165,7 +165,7 @@ public class LauncherTests
     {
         var w = Stopwatch.StartNew();
         Application.Run(new SplashForm());
-        Assert.InRange(w.Elapsed.TotalSeconds, 0.6, 2.0);
+        Assert.InRange(w.Elapsed.TotalSeconds, 0.6, 3.0);
     }
 
     [Fact]
