@@ -69,9 +69,9 @@ public class LauncherTests
         return cond();
     }
 
-    private static bool Only(params string[] titles)
+    private static bool Only(string title)
     {
-        return Windows().OrderBy(t => t).SequenceEqual(titles.OrderBy(t => t));
+        return Windows().SequenceEqual(new[] { title });
     }
 
     private static void Raise(Control c, string method, EventArgs e)
