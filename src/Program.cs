@@ -286,6 +286,8 @@ internal class RuntimeInstallForm : Form
         {
             string p = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MicrosoftEdgeWebView2Setup.exe");
             if (File.Exists(p)) return p;
+            string p2 = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "tools", "MicrosoftEdgeWebView2Setup.exe");
+            if (File.Exists(p2)) return p2;
         }
         catch { }
         return null;
