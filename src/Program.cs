@@ -88,12 +88,12 @@ internal static class Program
     private static void Main()
     {
         // 极早的“进来了”日志：哪怕 WebView2 环境没了也留痕，方便外部确认 exe 确实执行到这里
-        string flag;
+        string logDir;
         try
         {
-            flag = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TUNE_WebView2");
-            Directory.CreateDirectory(flag);
-            File.AppendAllText(Path.Combine(flag, "启动日志.txt"), DateTime.Now.ToString("HH:mm:ss.fff") + " Main start" + Environment.NewLine);
+            logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TUNE_WebView2");
+            Directory.CreateDirectory(logDir);
+            File.AppendAllText(Path.Combine(logDir, "启动日志.txt"), DateTime.Now.ToString("HH:mm:ss.fff") + " Main start" + Environment.NewLine);
         }
         catch { }
 
