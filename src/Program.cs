@@ -225,14 +225,14 @@ internal class RuntimeInstallForm : Form
         Shown += delegate { Task.Run(() => Install()); };
     }
 
-    private void SetText(string a, string b)
+    private void SetText(string text, string subText)
     {
         try
         {
             this.BeginInvoke((Action)delegate
             {
-                lab.Text = a;
-                sub.Text = b;
+                lab.Text = text;
+                sub.Text = subText;
             });
         }
         catch { }
