@@ -338,7 +338,7 @@ internal class SplashForm : Form
     private string[] files;
     private int n;
     private Image cur;
-    private float dpi = 1f;
+    private float dpiScale = 1f;
     private float fadeIn = 0.18f;
     private float frameDur = 1f / 30f;
     private float hold = 0.22f;
@@ -360,14 +360,14 @@ internal class SplashForm : Form
 
         try
         {
-            using (Graphics g = CreateGraphics()) { dpi = g.DpiX / 96f; }
+            using (Graphics g = CreateGraphics()) { dpiScale = g.DpiX / 96f; }
         }
-        catch { dpi = 1f; }
+        catch { dpiScale = 1f; }
         // Clamped so that sizes never shrink below their 96-DPI pixel values.
-        if (dpi < 1f) dpi = 1f;
+        if (dpiScale < 1f) dpiScale = 1f;
 
-        int w = (int)(520 * dpi);
-        int h = (int)(340 * dpi);
+        int w = (int)(520 * dpiScale);
+        int h = (int)(340 * dpiScale);
         ClientSize = new Size(w, h);
         var wa = Screen.PrimaryScreen.WorkingArea;
         Location = new Point(wa.X + (wa.Width - w) / 2, wa.Y + (wa.Height - h) / 2);
@@ -381,7 +381,7 @@ internal class SplashForm : Form
             using (GraphicsPath path = new GraphicsPath())
             {
                 // Corner radius scales with DPI. At 150% it is 21 px, giving 42 px arc boxes.
-                int rad = (int)(14 * dpi);
+                int rad = (int)(14 * dpiScale);
                 int d = rad * 2;
                 path.AddArc(0, 0, d, d, 180, 90);
                 path.AddArc(w - d, 0, d, d, 270, 90);
