@@ -336,7 +336,7 @@ internal class SplashForm : Form
     private Timer timer;
     private Stopwatch watch;
     private string[] files;
-    private int n;
+    private int frameCount;
     private Image cur;
     private float dpiScale = 1f;
     private float fadeIn = 0.18f;
@@ -403,7 +403,7 @@ internal class SplashForm : Form
             string dir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "splash");
             if (Directory.Exists(dir)) files = Directory.GetFiles(dir, "*.jpg");
             // Frames play in file-name order, compared case-insensitively.
-            if (files != null) { Array.Sort(files, StringComparer.OrdinalIgnoreCase); n = files.Length; }
+            if (files != null) { Array.Sort(files, StringComparer.OrdinalIgnoreCase); frameCount = files.Length; }
 
             // 可选的启动画面音乐。
             // splash/启动声音.txt 写 off 可以静音；wav 也可以换成你喜欢的声音。
@@ -431,7 +431,7 @@ internal class SplashForm : Form
         timer.Tick += delegate { Tick(); };
         // With fewer than two frames there is nothing to animate, so ticks slow to 500 ms and Tick
         // closes the splash after 0.6 s.
-        if (n < 2) timer.Interval = 500;
+        if (frameCount < 2) timer.Interval = 500;
         timer.Start();
     }
 
@@ -453,13 +453,13 @@ internal class SplashForm : Form
         double t = watch.Elapsed.TotalSeconds;
 
         // 看不到帧序列；只有 1 帧时启动一会就关
-        if (n < 2) { if (t > 0.6) CloseSplash(); return; }
+        if (frameCount < 2) { if (t > 0.6) CloseSplash(); return; }
 
-        // Worked example with 10 frames: dIn = 0.18 + 9/30 = 0.48 s, qHold = 0.70 s, qEnd = 0.96
-        // s.
-        double dIn  = fadeIn + (n - 1) * frameDur;   // 逐帧放完的时刻
-        double qHold = dIn + hold;                    // 停留结束
-        double qEnd  = qHold + fadeOut;
+        // Worked example with 10 frames: playEnd = 0.18 + 9/30 = 0.48 s, holdEnd = 0.70 s,
+        // fadeEnd = 0.96 s.
+        double playEnd = fadeIn + (frameCount - 1) * frameDur;   // 逐帧放完的时刻
+        double holdEnd = playEnd + hold;                          // 停留结束
+        double fadeEnd = holdEnd + fadeOut;
 
         int idx;
         if (t < fadeIn)
@@ -473,14 +473,14 @@ internal class SplashForm : Form
         {
             idx = (int)Math.Floor((t - fadeIn) / frameDur);
             // Frames stop on the last image during the hold and the fade-out.
-            if (idx > n - 1) idx = n - 1;
-            if (t < qHold)
+            if (idx > frameCount - 1) idx = frameCount - 1;
+            if (t < holdEnd)
             {
                 Opacity = 1.0;            // 逐帧播放期间保持不透明
             }
             else
             {
-                Opacity = Math.Max(0.0, 1.0 - (t - qHold) / fadeOut);
+                Opacity = Math.Max(0.0, 1.0 - (t - holdEnd) / fadeOut);
             }
         }
 
@@ -492,9 +492,9 @@ internal class SplashForm : Form
             {
                 // The new frame is decoded first, so a failed load leaves the previous image
                 // showing. The old image is disposed only once its replacement exists.
-                Image arr = Image.FromFile(files[idx]);
+                Image next = Image.FromFile(files[idx]);
                 if (cur != null) cur.Dispose();
-                cur = arr;
+                cur = next;
                 pb.Image = cur;
             }
             catch { }
@@ -502,6 +502,6 @@ internal class SplashForm : Form
 
         // Closing is driven by elapsed wall time, not by ticks, so slow ticks shorten the
         // animation instead of stretching it.
-        if (t >= qEnd) CloseSplash();
+        if (t >= fadeEnd) CloseSplash();
     }
 }
